@@ -12,7 +12,7 @@ using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Reflection;
-using Utilities;
+using static Addon.Common.Utilities;
 using IReaverAdapter.V3;
 
 namespace Addon.Common {
@@ -26,7 +26,7 @@ namespace Addon.Common {
       /// GetAdapters gets None until the first Load arrives.
       /// </summary>
       public override FSharpAsync<Unit> Invoke(FSharpMailboxProcessor<LoadParameterMsgsV4>  inbox) {
-        return UtilitiesV4.aez<Unit>(inbox, (FSharpOption<LoadParametersV4>) null);
+        return UtilitiesV4.ParameterLoopV4<Unit>(inbox, (FSharpOption<LoadParametersV4>) null);
       }
     }
     /// <summary>
@@ -54,13 +54,13 @@ namespace Addon.Common {
           // The reply goes out before the loop continues, so a caller blocked in PostAndReply
           // returns as soon as this line runs. Before any Load, the reply is None.
           rc.Reply(this.parameters);
-          return UtilitiesV4.aez<TResult>(this.inbox, this.parameters);
+          return UtilitiesV4.ParameterLoopV4<TResult>(this.inbox, this.parameters);
         } else {
           LoadParameterMsgsV4.Load load = (LoadParameterMsgsV4.Load) message;
           LoadParametersV4 p = load.item;
           // A later Load replaces the earlier parameters outright; nothing is merged, so the most
           // recent Load wins.
-          return UtilitiesV4.aez<TResult>(this.inbox, FSharpOption<LoadParametersV4>.Some(p));   
+          return UtilitiesV4.ParameterLoopV4<TResult>(this.inbox, FSharpOption<LoadParametersV4>.Some(p));   
         }
       }
     }
@@ -108,17 +108,6 @@ namespace Addon.Common {
       public override FSharpFunc<string, string> Invoke(string  arg10) {
         FSharpFunc<string, string> inner = this.clo1.Invoke(arg10);
         return new UtilitiesV4.ce(inner);
-      }
-    }
-    internal sealed class cg<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit> {
-      public AddonActionStrings action;
-      public FSharpOption<string> details;
-      public T addon;
-      [DebuggerNonUserCode]
-      internal cg(AddonActionStrings action1, FSharpOption<string>  details1, T addon1) {
-        this.action = action1;
-        this.details = details1;
-        this.addon = addon1;
       }
     }
     /// <summary>
@@ -193,17 +182,6 @@ namespace Addon.Common {
         return null;
       }
     }
-    internal sealed class co<T> : FSharpFunc<ILoggerAdapterV1, Unit> {
-      public T addon;
-      public LogLevel level;
-      public string msg;
-      [DebuggerNonUserCode]
-      internal co(T addon1, LogLevel  level1, string  msg1) {
-        this.addon = addon1;
-        this.level = level1;
-        this.msg = msg1;
-      }
-    }
     /// <summary>
     /// Projects only the logger from the loaded parameters, for callers that log but send no
     /// telemetry.
@@ -273,6 +251,9 @@ namespace Addon.Common {
       [DebuggerNonUserCode]
       internal cv(IReaverAdapterV4 reaver1) {
         this.reaver = reaver1;
+      }
+      public override FSharpOption<Version> Invoke(Unit unitVar) {
+        return this.reaver.GetReaverVersion();
       }
     }
     /// <summary>
@@ -344,20 +325,6 @@ namespace Addon.Common {
         return new UtilitiesV4.da(inner);
       }
     }
-    internal sealed class dc<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit> {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public AddonActionStrings action;
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public FSharpOption<string> details;
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public T addon;
-      [DebuggerNonUserCode]
-      internal dc(AddonActionStrings action1, FSharpOption<string>  details1, T addon1) {
-        this.action = action1;
-        this.details = details1;
-        this.addon = addon1;
-      }
-    }
     internal sealed class dd : FSharpFunc<LoadParametersV4, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>> {
       [DebuggerNonUserCode]
       internal dd() {
@@ -391,7 +358,7 @@ namespace Addon.Common {
         FSharpOption<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>> adapters = OptionModule.Map<LoadParametersV4, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV4.dd(), current);
         // Runs the telemetry closure only when parameters were loaded, so actions reported before
         // Load are dropped silently rather than failing.
-        OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV4.dc<T>(action, details, addon), adapters);
+        OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new UtilitiesV4.eq<T>(action, details, addon), adapters);
         return null;
       }
     }
@@ -422,10 +389,6 @@ namespace Addon.Common {
         this.logger.Warn(arg00, arg10, arg20);
         return null;
       }
-    }
-    internal sealed partial class di : OptimizedClosures.FSharpFunc<string, int, string, Unit> {
-      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-      public ILoggerAdapterV1 logger;
     }
   }
 }

@@ -2,7 +2,7 @@ using System;
 using AddOn.Interfaces.V1;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using Utilities;
+using static Addon.Common.Utilities;
 
 namespace Addon.Common
 {
@@ -26,17 +26,17 @@ namespace Addon.Common
             public string etagKey;
 
             /// <summary>
-            /// The same store is read by the permission check and handed to the xp step, so both
+            /// The same store is read by the permission check and handed to the RequestETag step, so both
             /// see one app state.
             /// </summary>
             public IAppStateDataStoreAdapterV1 appstate;
 
             /// <summary>
-            /// Passed on unchanged to the xp step.
+            /// Passed on unchanged to the RequestETag step.
             /// </summary>
             public bool trackAction;
             /// <summary>
-            /// Curried as action, then optional details, then addon, matching the shape the xp step
+            /// Curried as action, then optional details, then addon, matching the shape the RequestETag step
             /// is constructed with.
             /// </summary>
             public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> telemetryFunction;
@@ -68,10 +68,10 @@ namespace Addon.Common
             /// </summary>
             public override FSharpChoice<Unit, ChoiceMessage> Invoke(Unit unit)
             {
-                // The permission check runs first, and the xp object only receives the fields
+                // The permission check runs first, and the RequestETag object only receives the fields
                 // captured here, so every captured value must already be set. The result is
                 // whatever the bind produces, typed as a Choice of Unit or ChoiceMessage.
-                return Utilities.either.Bind(UtilitiesV1.DownloadAllowedV1(appstate), new xp<T>(addon, downloadUrl, basePath, filepath, etagKey, appstate, trackAction, telemetryFunction, logFunction));
+                return Utilities.either.Bind(UtilitiesV1.DownloadAllowedV1(appstate), new UtilitiesV3.RequestETag<T>(addon, downloadUrl, basePath, filepath, etagKey, appstate, trackAction, telemetryFunction, logFunction));
             }
         }
 
@@ -637,19 +637,6 @@ namespace Addon.Common
                 FSharpFunc<string, string> applied = this.format.Invoke(first);
                 return new UtilitiesV1.FormatStringsDApplied(applied);
             }
-        }
-
-        [Serializable]
-        internal sealed partial class SendTelemetryForExecutableB<T> : FSharpFunc<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>, Unit>
-        {
-            public T addon;
-            public string executablePath;
-
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public Utilities.AddonActionStrings action;
-
-            [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-            public FSharpOption<string> details;
         }
     }
 }

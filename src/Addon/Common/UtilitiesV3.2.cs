@@ -65,7 +65,7 @@ namespace Addon.Common
                 // Asks the shared parameter state for its current parameters and waits for the
                 // reply; a None reply skips telemetry without raising, so tracking before
                 // parameters are loaded does nothing.
-                OptionModule.Iterate(new il<T>(action, details, addon), OptionModule.Map(new im(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new GetTelemetryAdaptersMessage(), (FSharpOption<int>)null)));
+                OptionModule.Iterate(new TrackEventWithAdapters<T>(action, details, addon), OptionModule.Map(new im(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new GetTelemetryAdaptersMessage(), (FSharpOption<int>)null)));
                 return null;
             }
         }
@@ -169,6 +169,33 @@ namespace Addon.Common
                 this.addon = addon;
                 this.level = level;
                 this.msg = msg;
+            }
+
+            public override Unit Invoke(ILoggerAdapterV1 logger)
+            {
+                FSharpFunc<string, FSharpFunc<int, FSharpFunc<string, Unit>>> log;
+                // Tag 1 is Warn, 2 Info and 3 Debug; every other tag, 0 included, is Error.
+                switch (this.level.Tag)
+                {
+                    case 1:
+                        log = new LogWarnCall(logger);
+                        break;
+                    case 2:
+                        log = new LogInfoCall(logger);
+                        break;
+                    case 3:
+                        log = new LogDebugCall(logger);
+                        break;
+                    default:
+                        log = new LogErrorCall(logger);
+                        break;
+                }
+                // The addon is generic: its Id and Version are read at run time.
+                dynamic target = this.addon;
+                string id = target.Id;
+                int version = target.Version;
+                FSharpFunc<string, int>.InvokeFast<string, Unit>(log, id, version, this.msg);
+                return null;
             }
         }
         [Serializable]
@@ -381,10 +408,56 @@ namespace Addon.Common
                 this.webProxy = webProxy;
                 this.fileSize = fileSize;
             }
+
+            /// <summary>
+            /// Fetches the file from byte fileSize on and appends it; a server that ignores the
+            /// range and answers 200 sends the whole file, which then replaces what is on disk.
+            /// </summary>
+            public override FSharpChoice<Unit, Utilities.ChoiceMessage> Invoke(Unit unitVar)
+            {
+                this.Report(Utilities.AddonActionStrings.DownloadStart, new ApplyFormatFirst(ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"))));
+                try
+                {
+                    HttpWebRequest contentRequest = (HttpWebRequest)WebRequest.Create(this.downloadUrl);
+                    contentRequest.UserAgent = "MelvaTo Addon";
+                    OptionModule.Iterate<WebProxy>(new SetContentRequestProxy(contentRequest), this.webProxy);
+                    if (this.fileSize > 0L)
+                    {
+                        contentRequest.AddRange(this.fileSize);
+                    }
+                    using (HttpWebResponse response = (HttpWebResponse)contentRequest.GetResponse())
+                    using (System.IO.Stream body = response.GetResponseStream())
+                    using (System.IO.FileStream file = new System.IO.FileStream(this.filepath, response.StatusCode == HttpStatusCode.PartialContent ? System.IO.FileMode.Append : System.IO.FileMode.Create))
+                    {
+                        body.CopyTo(file);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(ex, "failure_download_resume_helper")));
+                }
+                this.Report(Utilities.AddonActionStrings.DownloadComplete, new ApplyContentFormatFirst(ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"))));
+                return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice1Of2(null);
+            }
+
+            /// <summary>
+            /// One step goes to telemetry when trackAction is set, else to an Info log line.
+            /// </summary>
+            private void Report(Utilities.AddonActionStrings action, FSharpFunc<string, FSharpFunc<string, string>> format)
+            {
+                if (this.trackAction)
+                {
+                    FSharpFunc<Utilities.AddonActionStrings, FSharpOption<string>>.InvokeFast<T, Unit>(this.telemetryFunction, action, FSharpOption<string>.Some(this.downloadUrl), this.addon);
+                }
+                else
+                {
+                    FSharpFunc<T, Utilities.LogLevel>.InvokeFast<string, Unit>(this.logFunction, this.addon, Utilities.LogLevel.Info, FSharpFunc<string, string>.InvokeFast<string>(format, action.ToString(), this.downloadUrl));
+                }
+            }
         }
 
         [Serializable]
-        internal sealed partial class jg<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
+        internal sealed partial class ReplaceCachedDownload<T> : FSharpFunc<Unit, FSharpChoice<Unit, Utilities.ChoiceMessage>>
         {
             public T addon;
             public string downloadUrl;
@@ -404,7 +477,7 @@ namespace Addon.Common
             public string _arg2;
 
             [DebuggerNonUserCode]
-            internal jg(T addon, string downloadUrl, string basePath, string filepath, string etagKey, IAppStateDataStoreAdapterV1 appstate, bool trackAction, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction, string _arg2)
+            internal ReplaceCachedDownload(T addon, string downloadUrl, string basePath, string filepath, string etagKey, IAppStateDataStoreAdapterV1 appstate, bool trackAction, FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> telemetryFunction, FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> logFunction, string _arg2)
             {
                 this.addon = addon;
                 this.downloadUrl = downloadUrl;

@@ -13,7 +13,7 @@ namespace Addon.Common {
       /// <summary>
       /// Runs when a stored tag exists but differs from the server's tag. The cached folder is
       /// discarded, the new tag is recorded, and then the same length check and resume path as the
-      /// matched case follows, using ResumeChangedDownload.
+      /// matched case follows, using DownloadFileWithProxy.
       /// </summary>
       public override FSharpChoice<Unit, ChoiceMessage> Invoke(Unit unitVar)
         {
@@ -86,7 +86,7 @@ namespace Addon.Common {
                       var existingBytes = ((FSharpChoice<long, ChoiceMessage>.Choice1Of2)startBytes).Item;
                       if (existingBytes != contentLengthTotal)
                         {
-                          FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>> resume = new ResumeChangedDownload<T>(addon, downloadUrl, filepath, trackAction, telemetryFunction, logFunction, proxy, existingBytes);
+                          FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>> resume = new DownloadFileWithProxy<T>(addon, downloadUrl, filepath, trackAction, telemetryFunction, logFunction, proxy, existingBytes);
                           output = resume.Invoke((Unit)null);
                         }
                       else
@@ -184,11 +184,10 @@ namespace Addon.Common {
                         {
                           var existingBytes = ((FSharpChoice<long, ChoiceMessage>.Choice1Of2)startBytes).Item;
                           // Same rule as the changed-tag path, where equal lengths mean the file
-                          // is taken as complete. The resume step used here is
-                          // ResumeMatchedDownload instead.
+                          // is taken as complete, and the same DownloadFileWithProxy step resumes.
                           if (existingBytes != contentLengthTotal)
                             {
-                              FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>> resume = new ResumeMatchedDownload<T>(addon, downloadUrl, filepath, trackAction, telemetryFunction, logFunction, proxy, existingBytes);
+                              FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>> resume = new DownloadFileWithProxy<T>(addon, downloadUrl, filepath, trackAction, telemetryFunction, logFunction, proxy, existingBytes);
                               input = resume.Invoke((Unit)null);
                             }
                           else

@@ -9,13 +9,31 @@ namespace Addon.Common
 {
 	public static partial class UtilitiesV3
 	{
-		internal sealed partial class ReportTelemetryClosure<T> : FSharpFunc<global::System.Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>, Unit>
+		internal sealed partial class TrackEventWithAdapters<T> : FSharpFunc<global::System.Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1>, Unit>
 		{
+			/// <summary>
+			/// Sends the action to telemetry, then logs it at Info as "Action: details", or as the
+			/// action name alone when there are no details.
+			/// </summary>
+			public override Unit Invoke(global::System.Tuple<AddOn.Interfaces.V1.ITelemetryAdapterV1, AddOn.Interfaces.V1.ILoggerAdapterV1> tupledArg)
+			{
+				ITelemetryAdapterV1 telemetry = tupledArg.Item1;
+				ILoggerAdapterV1 logger = tupledArg.Item2;
+				// The addon is generic: its Id and Version are read at run time.
+				dynamic target = addon;
+				string id = target.Id;
+				int version = target.Version;
+				telemetry.TrackAddonAction(id, version, action.ToString(), details, null);
+				FSharpFunc<string, FSharpFunc<string, string>> format = ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, global::System.Tuple<string, string>>("%s: %s"));
+				string text = details != null ? FSharpFunc<string, string>.InvokeFast<string>(new ApplyFirstArgument(format), action.ToString(), details.Value) : action.ToString();
+				logger.Info(id, version, text);
+				return null;
+			}
 		}
 
 		/// <summary>
 		/// Projects the stored load parameters onto the pair of adapters that
-		/// ReportTelemetryClosure consumes. Its tuple order, telemetry first and logger second,
+		/// TrackEventWithAdapters consumes. Its tuple order, telemetry first and logger second,
 		/// must match that closure's input type.
 		/// </summary>
 		[Serializable]
@@ -65,7 +83,7 @@ namespace Addon.Common
 				// Both adapters are fetched from ParameterStateV3 on every call. When the state
 				// replies None, Iterate does nothing, so telemetry is dropped silently and nothing
 				// is thrown.
-				OptionModule.Iterate(new ReportTelemetryClosure<T>(action, details, addon), OptionModule.Map(new SelectTelemetryAdaptersClosure(), ParameterStateV3.PostAndReply(new RequestTelemetryAdaptersClosure(), null)));
+				OptionModule.Iterate(new TrackEventWithAdapters<T>(action, details, addon), OptionModule.Map(new SelectTelemetryAdaptersClosure(), ParameterStateV3.PostAndReply(new RequestTelemetryAdaptersClosure(), null)));
 				return null;
 			}
 		}
@@ -147,26 +165,6 @@ namespace Addon.Common
 			}
 		}
 
-		[Serializable]
-		internal sealed partial class WriteLogClosure<T> : FSharpFunc<ILoggerAdapterV1, Unit>
-		{
-			[global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public T addon;
-
-			[global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public Utilities.LogLevel level;
-
-			[global::System.Diagnostics.DebuggerBrowsableAttribute(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public string msg;
-
-			internal WriteLogClosure(T addon, Utilities.LogLevel level, string msg)
-			{
-				this.addon = addon;
-				this.level = level;
-				this.msg = msg;
-			}
-		}
-
 		/// <summary>
 		/// Only the logger is needed for plain log lines, so the telemetry adapter is ignored here.
 		/// </summary>
@@ -211,7 +209,7 @@ namespace Addon.Common
 			{
 				// Follows the same pattern as action tracking. With no load parameters stored, the
 				// message is discarded without error.
-				OptionModule.Iterate(new WriteLogClosure<T>(addon, level, msg), OptionModule.Map(new SelectLoggerAdapterClosure(), ParameterStateV3.PostAndReply(new RequestLoggerAdapterClosure(), null)));
+				OptionModule.Iterate(new LogToAdapter<T>(addon, level, msg), OptionModule.Map(new SelectLoggerAdapterClosure(), ParameterStateV3.PostAndReply(new RequestLoggerAdapterClosure(), null)));
 				return null;
 			}
 		}

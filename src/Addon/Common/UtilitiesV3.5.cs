@@ -1,6 +1,6 @@
 using System;
 using AddOn.Interfaces.V1;
-using Utilities;
+using static Addon.Common.Utilities;
 using Microsoft.FSharp.Core;
 using Microsoft.FSharp.Control;
 
@@ -50,7 +50,7 @@ namespace Addon.Common {
 				// Bind runs the continuation only when DownloadAllowedV1 reports success.
 				// Otherwise its ChoiceMessage is returned as is, and the downloader and functions
 				// captured here are never used for this call.
-				return Utilities.either.Bind<global::Microsoft.FSharp.Core.Unit,ChoiceMessage,byte[]>(UtilitiesV1.DownloadAllowedV1(appstate), (global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.Unit,global::Microsoft.FSharp.Core.FSharpChoice<byte[],ChoiceMessage>>)new UtilitiesV3.ks<T>(trackAction, addon, downloader, manifestUrl, telemetryFunction, logFunction));
+				return Utilities.either.Bind<global::Microsoft.FSharp.Core.Unit,ChoiceMessage,byte[]>(UtilitiesV1.DownloadAllowedV1(appstate), (global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.Unit,global::Microsoft.FSharp.Core.FSharpChoice<byte[],ChoiceMessage>>)new UtilitiesV3.DownloadManifestClosure<T>(trackAction, addon, downloader, manifestUrl, telemetryFunction, logFunction));
 			}
 		}
 
@@ -93,23 +93,6 @@ namespace Addon.Common {
 			public override global::Microsoft.FSharp.Core.FSharpFunc<string,string> Invoke(string arg10) {
 				global::Microsoft.FSharp.Core.FSharpFunc<string,string> applied = this.clo1.Invoke(arg10);
 				return new UtilitiesV3.TwoArgFormatLast(applied);
-			}
-		}
-
-		[global::System.Serializable]
-		internal sealed partial class LogV1Adapters<T> : global::Microsoft.FSharp.Core.FSharpFunc<global::System.Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,global::Microsoft.FSharp.Core.Unit> {
-			[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public AddonActionStrings action;
-			[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public global::Microsoft.FSharp.Core.FSharpOption<string> details;
-			[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public T addon;
-			
-			[global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-			internal LogV1Adapters(AddonActionStrings action, global::Microsoft.FSharp.Core.FSharpOption<string> details, T addon)  {
-				this.action = action;
-				this.details = details;
-				this.addon = addon;
 			}
 		}
 
@@ -157,7 +140,7 @@ namespace Addon.Common {
 				// PostAndReply is given no timeout, so this call blocks until the parameter state
 				// replies. If the reply is None, Map yields None and Iterate does nothing, so the
 				// event is dropped without any error.
-				global::Microsoft.FSharp.Core.OptionModule.Iterate<global::System.Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((global::Microsoft.FSharp.Core.FSharpFunc<global::System.Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,global::Microsoft.FSharp.Core.Unit>)new UtilitiesV3.LogV1Adapters<T>(action, details, addon), global::Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,global::System.Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((global::Microsoft.FSharp.Core.FSharpFunc<LoadParametersV1,global::System.Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>)new UtilitiesV3.SelectAdapters(), UtilitiesV1.ParameterStateV1.PostAndReply<global::Microsoft.FSharp.Core.FSharpOption<LoadParametersV1>>((global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Control.FSharpAsyncReplyChannel<global::Microsoft.FSharp.Core.FSharpOption<LoadParametersV1>>,UtilitiesV1.LoadParameterMsgs>)new UtilitiesV3.RequestAdapters(), (global::Microsoft.FSharp.Core.FSharpOption<int>)null)));
+				global::Microsoft.FSharp.Core.OptionModule.Iterate<global::System.Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((global::Microsoft.FSharp.Core.FSharpFunc<global::System.Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>,global::Microsoft.FSharp.Core.Unit>)new UtilitiesV3.TrackEventWithAdapters<T>(action, details, addon), global::Microsoft.FSharp.Core.OptionModule.Map<LoadParametersV1,global::System.Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>((global::Microsoft.FSharp.Core.FSharpFunc<LoadParametersV1,global::System.Tuple<ITelemetryAdapterV1,ILoggerAdapterV1>>)new UtilitiesV3.SelectAdapters(), UtilitiesV1.ParameterStateV1.PostAndReply<global::Microsoft.FSharp.Core.FSharpOption<LoadParametersV1>>((global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Control.FSharpAsyncReplyChannel<global::Microsoft.FSharp.Core.FSharpOption<LoadParametersV1>>,UtilitiesV1.LoadParameterMsgs>)new UtilitiesV3.RequestAdapters(), (global::Microsoft.FSharp.Core.FSharpOption<int>)null)));
 				// Unit is represented by null, so returning null is the normal "done" value here.
 				return null;
 			}
@@ -240,23 +223,6 @@ namespace Addon.Common {
 		}
 
 		[global::System.Serializable]
-		internal sealed partial class LogWithLogger<T> : global::Microsoft.FSharp.Core.FSharpFunc<ILoggerAdapterV1,global::Microsoft.FSharp.Core.Unit> {
-			[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public T addon;
-			[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public LogLevel level;
-			[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public string msg;
-			
-			[global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-			internal LogWithLogger(T addon, LogLevel level, string msg)  {
-				this.addon = addon;
-				this.level = level;
-				this.msg = msg;
-			}
-		}
-
-		[global::System.Serializable]
 		internal sealed class SelectLogger : global::Microsoft.FSharp.Core.FSharpFunc<LoadParametersV1,ILoggerAdapterV1> {
 			[global::System.Diagnostics.DebuggerNonUserCodeAttribute]
 			internal SelectLogger()  {
@@ -293,7 +259,7 @@ namespace Addon.Common {
 			}
 			
 			public override global::Microsoft.FSharp.Core.Unit Invoke(T addon, LogLevel level, string msg) {
-				global::Microsoft.FSharp.Core.FSharpFunc<ILoggerAdapterV1,global::Microsoft.FSharp.Core.Unit> logWithLogger = new UtilitiesV3.LogWithLogger<T>(addon, level, msg);
+				global::Microsoft.FSharp.Core.FSharpFunc<ILoggerAdapterV1,global::Microsoft.FSharp.Core.Unit> logWithLogger = new UtilitiesV3.LogToAdapter<T>(addon, level, msg);
 				// The logger is looked up again on every call rather than held. When no load
 				// parameters have been stored, the reply is None and the message is silently
 				// discarded. With no timeout given, the caller waits for the reply.
@@ -429,33 +395,5 @@ namespace Addon.Common {
 			}
 		}
 
-		[global::System.Serializable]
-		internal sealed partial class DownloadFromUri<T> : global::Microsoft.FSharp.Core.FSharpFunc<global::System.Uri,global::Microsoft.FSharp.Core.FSharpChoice<byte[],ChoiceMessage>> {
-			/// <summary>
-			/// Carried through unchanged, so the choice between telemetry and log made at the start
-			/// still applies when the download completes.
-			/// </summary>
-			public bool trackAction;
-			[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public T addon;
-			[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public IDownloaderV1 downloader;
-			[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public string manifestUrl;
-			[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public global::Microsoft.FSharp.Core.FSharpFunc<AddonActionStrings,global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.FSharpOption<string>,global::Microsoft.FSharp.Core.FSharpFunc<T,global::Microsoft.FSharp.Core.Unit>>> telemetryFunction;
-			[global::System.Diagnostics.DebuggerBrowsable(global::System.Diagnostics.DebuggerBrowsableState.Never)]
-			public global::Microsoft.FSharp.Core.FSharpFunc<T,global::Microsoft.FSharp.Core.FSharpFunc<LogLevel,global::Microsoft.FSharp.Core.FSharpFunc<string,global::Microsoft.FSharp.Core.Unit>>> logFunction;
-			
-			[global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-			internal DownloadFromUri(bool trackAction, T addon, IDownloaderV1 downloader, string manifestUrl, global::Microsoft.FSharp.Core.FSharpFunc<AddonActionStrings,global::Microsoft.FSharp.Core.FSharpFunc<global::Microsoft.FSharp.Core.FSharpOption<string>,global::Microsoft.FSharp.Core.FSharpFunc<T,global::Microsoft.FSharp.Core.Unit>>> telemetryFunction, global::Microsoft.FSharp.Core.FSharpFunc<T,global::Microsoft.FSharp.Core.FSharpFunc<LogLevel,global::Microsoft.FSharp.Core.FSharpFunc<string,global::Microsoft.FSharp.Core.Unit>>> logFunction)  {
-				this.trackAction = trackAction;
-				this.addon = addon;
-				this.downloader = downloader;
-				this.manifestUrl = manifestUrl;
-				this.telemetryFunction = telemetryFunction;
-				this.logFunction = logFunction;
-			}
-		}
 	}
 }

@@ -38,28 +38,28 @@ namespace Addon.Common {
             // Asks the parameter mailbox for the loaded parameters and blocks until it replies
             // with no timeout; when nothing has been loaded the reply is None and no telemetry is
             // sent and no error is raised.
-            OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new SendAddonTelemetry<T>(action, details, addon), OptionModule.Map<LoadParametersV3, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new SelectTelemetryAdapters(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new RequestParameters(), null)));
+            OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new TrackEventWithAdapters<T>(action, details, addon), OptionModule.Map<LoadParametersV3, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new im(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new GetTelemetryAdaptersMessage(), null)));
         }
         [CompilationArgumentCounts(new int[] { 1, 1, 1 })]
         public static void LogAddonV3<T>(T addon, Utilities.LogLevel level, string msg) {
             // Same pattern as telemetry: if no parameters are loaded yet the line is silently
             // dropped rather than buffered.
-            OptionModule.Iterate<ILoggerAdapterV1>(new WriteAddonLog<T>(addon, level, msg), OptionModule.Map<LoadParametersV3, ILoggerAdapterV1>(new SelectLoggerAdapter(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new RequestParametersForLog(), null)));
+            OptionModule.Iterate<ILoggerAdapterV1>(new LogToAdapter<T>(addon, level, msg), OptionModule.Map<LoadParametersV3, ILoggerAdapterV1>(new SelectLoggerAdapter(), ParameterStateV3.PostAndReply<FSharpOption<LoadParametersV3>>(new GetLoggerAdaptersMessage(), null)));
         }
         public static FSharpList<DeviceV3> FlattenDeviceTreeV3(DeviceV3 device) {
             // The device itself comes first, then each child's flattened list in order, giving a
             // pre-order walk; a device with no children yields a one-element list.
-            return FSharpList<DeviceV3>.Cons(device, SeqModule.ToList<DeviceV3>(SeqModule.Collect<DeviceV3, FSharpList<DeviceV3>, DeviceV3>(new FlattenChildDevices(), device.children)));
+            return FSharpList<DeviceV3>.Cons(device, SeqModule.ToList<DeviceV3>(SeqModule.Collect<DeviceV3, FSharpList<DeviceV3>, DeviceV3>(new UtilitiesV4.cr(), device.children)));
         }
         public static FSharpList<DevicePropertyV3> FlattenPropertyTreeV3(DevicePropertyV3 property) {
             // Pre-order as with devices: the property, then its nested properties depth first.
-            return FSharpList<DevicePropertyV3>.Cons(property, SeqModule.ToList<DevicePropertyV3>(SeqModule.Collect<DevicePropertyV3, FSharpList<DevicePropertyV3>, DevicePropertyV3>(new FlattenChildProperties(), property.properties)));
+            return FSharpList<DevicePropertyV3>.Cons(property, SeqModule.ToList<DevicePropertyV3>(SeqModule.Collect<DevicePropertyV3, FSharpList<DevicePropertyV3>, DevicePropertyV3>(new UtilitiesV4.cs(), property.properties)));
         }
         [CompilationArgumentCounts(new int[] { 1, 1 })]
         public static FSharpOption<DevicePropertyValueV3> FindDeviceTreePropV3(string key, DeviceV3 device) {
             // Searches the root device's own properties, flattened through nested properties,
             // before any child device; the first property whose key matches wins.
-            FSharpOption<DevicePropertyV3> prop = SeqModule.TryFind<DevicePropertyV3>(new PropertyKeyMatches(key), SeqModule.Collect<DevicePropertyV3, FSharpList<DevicePropertyV3>, DevicePropertyV3>(new FlattenDeviceProperty(), device.properties));
+            FSharpOption<DevicePropertyV3> prop = SeqModule.TryFind<DevicePropertyV3>(new PropertyKeyMatches(key), SeqModule.Collect<DevicePropertyV3, FSharpList<DevicePropertyV3>, DevicePropertyV3>(new UtilitiesV4.cs(), device.properties));
             if (prop == null) {
                 // Only when the root has no match are children searched, folding from None so the
                 // result comes from the child devices in order.
@@ -108,24 +108,24 @@ namespace Addon.Common {
 
         [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1, 1, 1 })]
         public static FSharpChoice<Unit, Utilities.ChoiceMessage> DownloadWithResumeV3<T>(T addon, string downloadUrl, string basePath, string filepath, string etagKey, IAppStateDataStoreAdapterV1 appstate, bool trackAction) {
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> telemetry = new DownloadWithResumeTelemetry<T>();
-            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new DownloadWithResumeLog<T>();
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> telemetry = new TrackTelemetry<T>();
+            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogWithAdapter<T>();
             // Failures that escape the either workflow, such as I/O or network exceptions, are
             // turned into an Except message tagged failure_download_with_resume so callers always
             // receive a Choice.
             try {
-                return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new DownloadWithResumeBody<T>(addon, downloadUrl, basePath, filepath, etagKey, appstate, trackAction, telemetry, log));
+                return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new CheckDownloadAllowed<T>(addon, downloadUrl, basePath, filepath, etagKey, appstate, trackAction, telemetry, log));
             } catch (Exception e) {
                 return FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(e, "failure_download_with_resume")));
             }
         }
         [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
         public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileV3<T>(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl) {
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> telemetry = new ManifestTelemetry<T>();
-            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new ManifestLog<T>();
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> telemetry = new TrackActionClosure<T>();
+            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogMessageClosure<T>();
             // Unlike the resume download, exceptions here are not caught in this method and reach
             // the caller unless the body handles them.
-            return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new DownloadManifestBody<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetry, log));
+            return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new DownloadAllowedCheck<T>(trackAction, addon, downloader, appstate, manifestUrl, telemetry, log));
         }
         [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1, 1, 1, 1 })]
         public static FSharpChoice<Unit, Utilities.ChoiceMessage> ServiceTagInCSVV3<T>(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string csvUrl, string serviceTag, string etagKey, string targetedKey, bool trackAction) {
@@ -140,7 +140,7 @@ namespace Addon.Common {
         }
         [CompilationArgumentCounts(new int[] { 1, 1, 1, 1, 1 })]
         public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonV3<T>(T addon, string name, string language, string defaultLanguage, IJsonDocument[] jsonTranslations) {
-            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new TranslationLog<T>();
+            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> log = new LogWithAdapter<T>();
             return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new DefaultTranslationFromJsonBody<T>(addon, name, language, defaultLanguage, jsonTranslations, log));
         }
         [Serializable]

@@ -13,6 +13,44 @@ namespace Addon.Common
 
   public static partial class UtilitiesV4
   {
+    /// <summary>
+    /// Runs when a tag is stored under etagKey: matchValue is that stored tag, _arg2 the server's.
+    /// </summary>
+    [Serializable]
+    internal sealed partial class ek<T>
+    {
+      public T addon;
+      public string downloadUrl;
+      public string basePath;
+      public string filepath;
+      public string etagKey;
+      public IAppStateDataStoreAdapterV1 appstate;
+      public bool trackAction;
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> telemetryFunction;
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction;
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public string _arg2;
+      [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+      public FSharpOption<string> matchValue;
+
+      internal ek(T addon, string downloadUrl, string basePath, string filepath, string etagKey, IAppStateDataStoreAdapterV1 appstate, bool trackAction, FSharpFunc<AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> telemetryFunction, FSharpFunc<T, FSharpFunc<LogLevel, FSharpFunc<string, Unit>>> logFunction, string _arg2, FSharpOption<string> matchValue)
+      {
+        this.addon = addon;
+        this.downloadUrl = downloadUrl;
+        this.basePath = basePath;
+        this.filepath = filepath;
+        this.etagKey = etagKey;
+        this.appstate = appstate;
+        this.trackAction = trackAction;
+        this.telemetryFunction = telemetryFunction;
+        this.logFunction = logFunction;
+        this._arg2 = _arg2;
+        this.matchValue = matchValue;
+      }
+    }
+
     internal sealed partial class ek<T> : FSharpFunc<Unit, FSharpChoice<Unit, ChoiceMessage>>
     {
       public override FSharpChoice<Unit, ChoiceMessage> Invoke(Unit unitVar)
@@ -22,7 +60,7 @@ namespace Addon.Common
         FSharpOption<string> storedETag = this.matchValue;
         string index = storedETag.Value;
         // Ordinal, null-tolerant comparison of the stored version tag with the one the server just
-        // returned. Only a match takes the resume path; any mismatch goes to ej with the server's
+        // returned. Only a match takes the resume path; any mismatch goes to ReplaceCachedDownload with the server's
         // tag.
         if (string.Equals(index, this._arg2))
         {
@@ -33,7 +71,7 @@ namespace Addon.Common
             HttpWebRequest httpWebRequest = (HttpWebRequest) WebRequest.Create(this.downloadUrl);
             httpWebRequest.UserAgent = "MelvaTo Addon";
             FSharpOption<WebProxy> webProxy = UtilitiesV1.CreateWebProxyV1(this.appstate);
-            OptionModule.Iterate<WebProxy>((FSharpFunc<WebProxy, Unit>) new UtilitiesV4.dx(httpWebRequest), webProxy);
+            OptionModule.Iterate<WebProxy>((FSharpFunc<WebProxy, Unit>) new UtilitiesV3.SetRequestProxy(httpWebRequest), webProxy);
 
             // CreateDirectory does nothing if the folder already exists, so this is safe to repeat
             // on every resume attempt.
@@ -41,7 +79,7 @@ namespace Addon.Common
 
             FSharpChoice<long, ChoiceMessage> fsharpChoice1;
             // A missing file counts as zero bytes already on disk. A partial file's length becomes
-            // the offset handed to eb.
+            // the offset handed to DownloadFileWithProxy.
             if (File.Exists(this.filepath))
             {
               try
@@ -69,8 +107,8 @@ namespace Addon.Common
               long num = ((FSharpChoice<long, ChoiceMessage>.Choice1Of2) fsharpChoice1).Item;
               // Equal sizes mean the file is complete and nothing is downloaded. For example,
               // 1048576 local and 1048576 remote returns success. Any difference, including a
-              // remote length of -1 when the server sends none, calls eb with the local length.
-              fsharpChoice = num != contentLength ? new UtilitiesV4.eb<T>(this.addon, this.downloadUrl, this.filepath, this.trackAction, this.telemetryFunction, this.logFunction, webProxy, num).Invoke(null) : FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2((Unit) null);
+              // remote length of -1 when the server sends none, calls DownloadFileWithProxy with the local length.
+              fsharpChoice = num != contentLength ? new UtilitiesV3.DownloadFileWithProxy<T>(this.addon, this.downloadUrl, this.filepath, this.trackAction, this.telemetryFunction, this.logFunction, webProxy, num).Invoke(null) : FSharpChoice<Unit, ChoiceMessage>.NewChoice1Of2((Unit) null);
             }
             else
               fsharpChoice = FSharpChoice<Unit, ChoiceMessage>.NewChoice2Of2(((FSharpChoice<long, ChoiceMessage>.Choice2Of2) fsharpChoice1).Item);
@@ -84,12 +122,12 @@ namespace Addon.Common
           return either.ReturnFrom<FSharpChoice<Unit, ChoiceMessage>>(fsharpChoice);
         }
 
-        return new UtilitiesV4.ej<T>(this.addon, this.downloadUrl, this.basePath, this.filepath, this.etagKey, this.appstate, this.trackAction, this.telemetryFunction, this.logFunction, this._arg2).Invoke(null);
+        return new UtilitiesV3.ReplaceCachedDownload<T>(this.addon, this.downloadUrl, this.basePath, this.filepath, this.etagKey, this.appstate, this.trackAction, this.telemetryFunction, this.logFunction, this._arg2).Invoke(null);
       }
     }
 
     /// <summary>
-    /// Continuation run after the server's version tag is known. It chooses between dw, when
+    /// Continuation run after the server's version tag is known. It chooses between FirstDownload, when
     /// nothing is stored under etagKey, and ek, when a stored tag exists.
     /// </summary>
     [Serializable]
@@ -131,7 +169,7 @@ namespace Addon.Common
         // An F# None option is represented as null, so this test means no stored tag.
         if (fsharpOption == null)
         {
-          fsharpFunc = new UtilitiesV4.dw<T>(this.addon, this.downloadUrl, this.basePath, this.filepath, this.etagKey, this.appstate, this.trackAction, this.telemetryFunction, this.logFunction, _arg2);
+          fsharpFunc = new UtilitiesV3.FirstDownload<T>(this.addon, this.downloadUrl, this.basePath, this.filepath, this.etagKey, this.appstate, this.trackAction, this.telemetryFunction, this.logFunction, _arg2);
         }
         else
         {
@@ -287,7 +325,15 @@ namespace Addon.Common
       {
         ITelemetryAdapterV1 telemetry = tupledArg.Item1;
         ILoggerAdapterV1 logger = tupledArg.Item2;
-        throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+        // The addon is generic: its Id and Version are read at run time.
+        dynamic target = this.addon;
+        string id = target.Id;
+        int version = target.Version;
+        telemetry.TrackAddonAction(id, version, this.action.ToString(), this.details, null);
+        // "Action: details", or the action name alone without details.
+        string text = this.details != null ? FSharpFunc<string, string>.InvokeFast<string>(new UtilitiesV4.ep(ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<string, FSharpFunc<string, string>>>(new PrintfFormat<FSharpFunc<string, FSharpFunc<string, string>>, Unit, string, string, Tuple<string, string>>("%s: %s"))), this.action.ToString(), this.details.Value) : this.action.ToString();
+        logger.Info(id, version, text);
+        return null;
       }
     }
 
@@ -461,7 +507,11 @@ namespace Addon.Common
               break;
             }
         }
-        throw new NotSupportedException("Dynamic invocation of get_Id is not supported");
+        dynamic target = this.addon;
+        string id = target.Id;
+        int version = target.Version;
+        FSharpFunc<string, int>.InvokeFast<string, Unit>(log, id, version, this.msg);
+        return null;
       }
     }
 
@@ -497,6 +547,13 @@ namespace Addon.Common
     internal sealed partial class fb<T> : OptimizedClosures.FSharpFunc<T, LogLevel, string, Unit>
     {
       internal fb() { }
+
+      public override Unit Invoke(T addon, LogLevel level, string msg)
+      {
+        // Same lookup as LogAddonV4: while no parameters are loaded the message is dropped.
+        OptionModule.Iterate<ILoggerAdapterV1>(new ey<T>(addon, level, msg), OptionModule.Map<Addon.Interfaces.V4.LoadParametersV4, ILoggerAdapterV1>(new ez(), ParameterStateV4.PostAndReply<FSharpOption<Addon.Interfaces.V4.LoadParametersV4>>(new fa(), FSharpOption<int>.None)));
+        return null;
+      }
     }
   }
 }

@@ -15,6 +15,16 @@ namespace Addon.Common {
     [CompilationMapping(SourceConstructFlags.Module)]
     public static partial class UtilitiesV4 {
         
+        internal static readonly FSharpMailboxProcessor<LoadParameterMsgsV4> parameterStateV4 = FSharpMailboxProcessor<LoadParameterMsgsV4>.Start(new cb(), null);
+        internal static readonly FSharpFunc<IReaverAdapter.V3.DeviceV3, FSharpList<IReaverAdapter.V3.DeviceV3>> flattenDeviceTreeV4 = new cr();
+        internal static readonly FSharpFunc<IReaverAdapter.V3.DevicePropertyV3, FSharpList<IReaverAdapter.V3.DevicePropertyV3>> flattenPropertyTreeV4 = new cs();
+        internal static readonly FSharpFunc<string, FSharpFunc<IReaverAdapter.V3.DeviceV3, FSharpOption<IReaverAdapter.V3.DevicePropertyValueV3>>> findDeviceTreePropV4 = new ct();
+        internal static readonly FSharpFunc<FSharpOption<IReaverAdapter.V3.DeviceV3>, FSharpOption<string>> getServiceTagV4 = new cu();
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<Unit, Utilities.ChoiceMessage>> downloadAllowedV4 = new cw();
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, Utilities.ProxySettings> getProxySettingsV4 = new cx();
+        internal static readonly FSharpFunc<IAppStateDataStoreAdapterV1, FSharpOption<WebProxy>> createWebProxyV4 = new cy();
+        internal static readonly FSharpFunc<string, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpChoice<string, Utilities.ChoiceMessage>>> eTagRequestV4 = new cz();
+        
         /// <summary>
         /// Single shared mailbox that owns the loaded adapters. Callers read them only by posting
         /// GetAdapters, so every access goes through the mailbox's message order.
@@ -32,7 +42,7 @@ namespace Addon.Common {
         /// the next.
         /// </summary>
         internal static FSharpAsync<T> ParameterLoopV4<T>(FSharpMailboxProcessor<LoadParameterMsgsV4> inbox, FSharpOption<LoadParametersV4> parameters) {
-            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<T>(new ParameterLoopV4Body<T>(inbox, parameters));
+            return ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<T>(new cd<T>(inbox, parameters));
         }
         
         [CompilationArgumentCounts(new int[] {
@@ -43,7 +53,7 @@ namespace Addon.Common {
             // PostAndReply blocks the caller until the mailbox answers on the reply channel.
             // Passing null means there is no timeout. If no Load has been posted yet, the reply is
             // None and nothing is sent, so telemetry before loading is dropped without an error.
-            OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new TelemetryAddonActionV4Send<T>(action, details, addon), OptionModule.Map<LoadParametersV4, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new TelemetryAddonActionV4Adapters(), ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new TelemetryAddonActionV4Request(), null)));
+            OptionModule.Iterate<Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new eq<T>(action, details, addon), OptionModule.Map<LoadParametersV4, Tuple<ITelemetryAdapterV1, ILoggerAdapterV1>>(new ch(), ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new ci(), null)));
         }
         
         [CompilationArgumentCounts(new int[] {
@@ -53,7 +63,7 @@ namespace Addon.Common {
         public static void LogAddonV4<T>(T addon, Utilities.LogLevel level, string msg) {
             // Same request pattern as TelemetryAddonActionV4: the call waits for the mailbox
             // reply, and a None reply means no parameters are loaded, so the message is dropped.
-            OptionModule.Iterate<ILoggerAdapterV1>(new LogAddonV4Write<T>(addon, level, msg),OptionModule.Map<LoadParametersV4, ILoggerAdapterV1>(new LogAddonV4Logger(), ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new LogAddonV4Request(), null)));
+            OptionModule.Iterate<ILoggerAdapterV1>(new ey<T>(addon, level, msg),OptionModule.Map<LoadParametersV4, ILoggerAdapterV1>(new cp(), ParameterStateV4.PostAndReply<FSharpOption<LoadParametersV4>>(new cq(), null)));
         }
         
         [CompilationMapping(SourceConstructFlags.Value)]
@@ -90,7 +100,7 @@ namespace Addon.Common {
         public static FSharpChoice<string, Utilities.ChoiceMessage> BuildLocalDestinationPathV1(IReaverAdapter.V4.IReaverAdapterV4 reaver, string suffix) {
             // The reaver is wrapped in an adapter so the shared path builder can work on it. A
             // failure comes back as Choice2Of2 instead of being thrown.
-            return Utilities.BuildLocalDestinationPathHelper(new BuildLocalDestinationPathV1Adapter(reaver), suffix);
+            return Utilities.BuildLocalDestinationPathHelper(new cv(reaver), suffix);
         }
         
         [CompilationMapping(SourceConstructFlags.Value)]
@@ -132,14 +142,14 @@ namespace Addon.Common {
         public static FSharpChoice<Unit, Utilities.ChoiceMessage> DownloadWithResumeV3<T>(T addon, string downloadUrl, string basePath, string filepath, string etagKey, IAppStateDataStoreAdapterV1 appstate, bool trackAction) {
             // The tracking and logging functions are built once here and handed to the body, so
             // the body does not depend on the static helpers directly.
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> trackActionFn = new DownloadWithResumeV3TrackAction<T>();
-            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> loggerFn = new DownloadWithResumeV3Logger<T>();
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> trackActionFn = new df<T>();
+            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> loggerFn = new fb<T>();
             FSharpChoice<Unit, Utilities.ChoiceMessage> result;
             // Any exception thrown inside the body becomes an Except result tagged
             // "failure_download_with_resume". Callers therefore always get a Choice back from this
             // method and never an exception.
             try {
-                result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new DownloadWithResumeV3Body<T>(addon, downloadUrl, basePath, filepath, etagKey, appstate, trackAction, trackActionFn, loggerFn));
+                result = Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new en<T>(addon, downloadUrl, basePath, filepath, etagKey, appstate, trackAction, trackActionFn, loggerFn));
             }
             catch (Exception exn) {
                 result = FSharpChoice<Unit, Utilities.ChoiceMessage>.NewChoice2Of2(Utilities.ChoiceMessage.NewExcept(new Tuple<Exception, string>(exn, "failure_download_with_resume")));
@@ -154,11 +164,11 @@ namespace Addon.Common {
                 1,
                 1})]
         public static FSharpChoice<byte[], Utilities.ChoiceMessage> DownloadManifestFileV4<T>(bool trackAction, T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string manifestUrl) {
-            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> trackActionFn = new DownloadManifestFileV4TrackAction<T>();
-            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> loggerFn = new DownloadManifestFileV4Logger<T>();
+            FSharpFunc<Utilities.AddonActionStrings, FSharpFunc<FSharpOption<string>, FSharpFunc<T, Unit>>> trackActionFn = new et<T>();
+            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> loggerFn = new fb<T>();
             // Unlike DownloadWithResumeV3, this call has no try/catch here. An exception the body
             // does not turn into a Choice reaches the caller.
-            return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new DownloadManifestFileV4Body<T>(trackAction, addon, downloader, appstate, manifestUrl, trackActionFn, loggerFn));
+            return Utilities.RunEither<byte[], Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV3.DownloadAllowedCheck<T>(trackAction, addon, downloader, appstate, manifestUrl, trackActionFn, loggerFn));
         }
         
         [CompilationArgumentCounts(new int[] {
@@ -171,10 +181,10 @@ namespace Addon.Common {
                 1,
                 1})]
         public static FSharpChoice<Unit, Utilities.ChoiceMessage> ServiceTagInCSVV4<T>(T addon, IDownloaderV1 downloader, IAppStateDataStoreAdapterV1 appstate, string csvUrl, string serviceTag, string etagKey, string targetedKey, bool trackAction) {
-            FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> downloadCsv = new ServiceTagInCSVV4Download<T>(trackAction);
+            FSharpFunc<T, FSharpFunc<IDownloaderV1, FSharpFunc<IAppStateDataStoreAdapterV1, FSharpFunc<string, FSharpChoice<byte[], Utilities.ChoiceMessage>>>>> downloadCsv = new UtilitiesV3.DownloadCsvFile<T>(trackAction);
             // downloadCsv is built with trackAction already captured, so the body passes only
             // addon, downloader, appstate and the URL.
-            return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new ServiceTagInCSVV4Body<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, downloadCsv));
+            return Utilities.RunEither<Unit, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV3.ServiceTagInCsvBody<T>(addon, downloader, appstate, csvUrl, serviceTag, etagKey, targetedKey, downloadCsv));
         }
         
         [CompilationArgumentCounts(new int[] {
@@ -186,7 +196,7 @@ namespace Addon.Common {
         public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationV4<T>(T addon, string name, string language, string defaultLanguage, Assembly notificationAssembly) {
             // The translation lookup runs inside the either builder, so a missing translation
             // comes back as Choice2Of2 and is not thrown.
-            return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new GetDefaultTranslationV4Body<T>(addon, name, language, defaultLanguage, notificationAssembly));
+            return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV3.DefaultTranslationBody<T>(addon, name, language, defaultLanguage, notificationAssembly));
         }
         
         [CompilationArgumentCounts(new int[] {
@@ -196,10 +206,10 @@ namespace Addon.Common {
                 1,
                 1})]
         public static FSharpChoice<string, Utilities.ChoiceMessage> GetDefaultTranslationFromJsonV4<T>(T addon, string name, string language, string defaultLanguage, FSharp.Data.Runtime.BaseTypes.IJsonDocument[] jsonTranslations) {
-            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> loggerFn = new GetDefaultTranslationFromJsonV4Logger<T>();
+            FSharpFunc<T, FSharpFunc<Utilities.LogLevel, FSharpFunc<string, Unit>>> loggerFn = new fb<T>();
             // loggerFn is passed into the body so fallback decisions can be logged against the
             // addon.
-            return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new GetDefaultTranslationFromJsonV4Body<T>(addon, name, language, defaultLanguage, jsonTranslations, loggerFn));
+            return Utilities.RunEither<string, Utilities.ChoiceMessage>(Utilities.either, new UtilitiesV3.DefaultTranslationFromJsonBody<T>(addon, name, language, defaultLanguage, jsonTranslations, loggerFn));
         }
         
         [Serializable()]

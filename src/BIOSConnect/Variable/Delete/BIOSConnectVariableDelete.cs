@@ -183,6 +183,14 @@ public static partial class BIOSConnectVariableDelete
     return FSharpx.Choice.bind(FSharpFunc<DevicePropertyV1,FSharpChoice<string,ChoiceMessage>>.FromConverter(property => storeSysId(appState, property)), OptionToChoice<ChoiceMessage,DevicePropertyV1>(doNotTrigger("sysid_missing"), sysIdProperty));
   }
 
+  private static bool isOemInfoDevice(DeviceV1 device)
+  {
+    // A device holding any property, nested ones included, whose key starts with "oemtype" in any
+    // casing is the OEM information device.
+    var properties = SeqModule.Collect<DevicePropertyV1,FSharpList<DevicePropertyV1>,DevicePropertyV1>(UtilitiesV2.FlattenPropertyTreeV2, device.properties);
+    return SeqModule.Exists<DevicePropertyV1>(FSharpFunc<DevicePropertyV1,bool>.FromConverter(property => property.key.ToLowerInvariant().StartsWith("oemtype", StringComparison.Ordinal)), properties);
+  }
+
   private static bool isSysIdProperty(DevicePropertyV1 property)
   {
     // The key is lower-cased before the comparison, so any casing of the property name matches.
@@ -302,6 +310,29 @@ public static partial class BIOSConnectVariableDelete
     // depend on the resource's namespace prefix.
     FSharpOption<string> resource = ArrayModule.TryFind<string>(FSharpFunc<string,bool>.FromConverter(name => name.Contains("signed.zip")), assembly.GetManifestResourceNames());
     return FSharpx.Choice.bind(FSharpFunc<string,FSharpChoice<Unit,MetaChoice>>.FromConverter(resourceName => writeEmbeddedZip(loadParameters, hiddenAddon, appState, metaData, attemptCount, destinationPath, zipPath, extractDir, exePath, assembly, resourceName)), OptionToChoice<MetaChoice,string>(metaAction(AddonActionStrings.Parsing, "embedded_resource_missing"), resource));
+  }
+
+  private static FSharpChoice<Unit,MetaChoice> writeEmbeddedZip(LoadParametersV2 loadParameters, IAddonV2 hiddenAddon, IAppStateDataStoreAdapterV1 appState, FSharpMap<string,string> metaData, FSharpOption<int> attemptCount, string destinationPath, string zipPath, string extractDir, string exePath, Assembly assembly, string resourceName)
+  {
+    FSharpChoice<Unit,MetaChoice> written;
+    // The archive is copied out of the assembly unchanged; if it cannot be written, the chain
+    // stops with a FileWrite failure.
+    try
+    {
+      Directory.CreateDirectory(destinationPath);
+      using (Stream resource = assembly.GetManifestResourceStream(resourceName))
+      using (FileStream file = File.Create(zipPath))
+      {
+        resource.CopyTo(file);
+      }
+      trackAction(loadParameters, hiddenAddon, metaData, AddonActionStrings.FileWrite, FSharpOption<string>.Some("zip_success"));
+      written = FSharpChoice<Unit,MetaChoice>.NewChoice1Of2(null);
+    }
+    catch (Exception)
+    {
+      written = FSharpChoice<Unit,MetaChoice>.NewChoice2Of2(metaAction(AddonActionStrings.FileWrite, "failure"));
+    }
+    return FSharpx.Choice.bind(FSharpFunc<Unit,FSharpChoice<Unit,MetaChoice>>.FromConverter(_ => extractAndRun(loadParameters, hiddenAddon, appState, metaData, attemptCount, destinationPath, zipPath, extractDir, exePath)), written);
   }
 
   private static FSharpChoice<Unit,MetaChoice> extractAndRun(LoadParametersV2 loadParameters, IAddonV2 hiddenAddon, IAppStateDataStoreAdapterV1 appState, FSharpMap<string,string> metaData, FSharpOption<int> attemptCount, string destinationPath, string zipPath, string extractDir, string exePath)

@@ -1,6 +1,6 @@
 namespace d.j.Common
 {
-  using FSharpx.Choice;
+  using static FSharpx.Choice;
 
   internal static class Utilities
   {
@@ -30,6 +30,10 @@ namespace Addon.Common
         // builder rather than a new one per access.
         return global::d.j.Common.Condition.conditiong;
       }
+    }
+
+    public sealed class ConditionBuilder
+    {
     }
   }
 }
