@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Addon.Interfaces.V2;
 using AddOn.Interfaces.V1;
 using IReaverAdapter.V1;
@@ -165,9 +166,17 @@ namespace BIOSConnect.Variable.Delete.Tests
       Directory.CreateDirectory(Folder);
       File.WriteAllText(Path.Combine(Folder, "stale.txt"), "old");
       Environment.SetEnvironmentVariable("NVVARIABLEDELETE_EXIT_CODE", "3");
+      // Another run opens the global mutex while this one holds it, and must find it free after.
+      Mutex other = null;
+      recorder.OnTrack = line => { if (other == null && line.EndsWith("mutex_acquired")) other = new Mutex(false, "Global\\MELDANIX_BIOSConnect_Variable_Delete"); };
       try
       {
         Check.Ok(addon.handleAction(Parameters(), new TestAddon()));
+        bool free = false;
+        Thread run = new Thread(() => { free = other.WaitOne(0); if (free) other.ReleaseMutex(); other.Dispose(); });
+        run.Start();
+        run.Join();
+        Assert.True(free);
         Assert.Equal("1", state.Entries[attemptKey]);
         Assert.False(File.Exists(Path.Combine(Folder, "stale.txt")));
         Assert.True(File.Exists(Path.Combine(Folder, "Extract", "NvVariableDelete.exe")));

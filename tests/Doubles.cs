@@ -16,11 +16,13 @@ namespace BIOSConnect.Variable.Delete.Tests
   {
     public readonly List<string> Lines = new List<string>();
     public readonly List<FSharpOption<FSharpMap<string, string>>> Metadata = new List<FSharpOption<FSharpMap<string, string>>>();
+    public Action<string> OnTrack;
 
     public void TrackAddonAction(string addonId, int addonVersion, string action, FSharpOption<string> details, FSharpOption<FSharpMap<string, string>> metadata)
     {
       Lines.Add("track " + addonId + " " + addonVersion + " " + action + (details == null ? "" : " " + details.Value));
       Metadata.Add(metadata);
+      OnTrack?.Invoke(Lines[Lines.Count - 1]);
     }
 
     public void Error(string addonId, int addonVersion, string msg) { Lines.Add("error " + addonId + " " + addonVersion + " " + msg); }

@@ -220,7 +220,7 @@ public static partial class BIOSConnectVariableDelete
     FSharpMap<string,string> metaData = new FSharpMap<string,string>(new[] { new Tuple<string,string>("sysid", sysId) });
     // Only the ID cached by checkTriggering is used here; nothing is looked up again, so a run
     // with no cached ID fails as an app-state failure.
-    return agi<Mutex,FSharpChoice<Unit,MetaChoice>>(either, new Mutex(true, "Global\\MELDANIX_BIOSConnect_Variable_Delete"), FSharpFunc<Mutex,FSharpChoice<Unit,MetaChoice>>.FromConverter(mutex => acquireMutex(loadParameters, hiddenAddon, appState, metaData, mutex)));
+    return agi<Mutex,FSharpChoice<Unit,MetaChoice>>(either, new Mutex(false, "Global\\MELDANIX_BIOSConnect_Variable_Delete"), FSharpFunc<Mutex,FSharpChoice<Unit,MetaChoice>>.FromConverter(mutex => acquireMutex(loadParameters, hiddenAddon, appState, metaData, mutex)));
   }
 
   private static FSharpChoice<Unit,MetaChoice> acquireMutex(LoadParametersV2 loadParameters, IAddonV2 hiddenAddon, IAppStateDataStoreAdapterV1 appState, FSharpMap<string,string> metaData, Mutex mutex)
