@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -136,6 +137,12 @@ namespace BIOSConnect.Variable.Delete.Tests
       Assert.All(server.Requests, request => Assert.StartsWith("HEAD ", request));
     }
 
+    private int OpenConnections()
+    {
+      int port = new Uri(server.Url).Port;
+      return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == port && c.State == TcpState.Established);
+    }
+
     private FSharpChoice<Unit, ChoiceMessage> Download(int version, bool trackAction)
     {
       string filepath = Path.Combine(basePath, "file.bin");
@@ -173,6 +180,8 @@ namespace BIOSConnect.Variable.Delete.Tests
       Assert.False(File.Exists(Path.Combine(basePath, "stale.txt")));
       Assert.Equal(Content, File.ReadAllBytes(filepath));
       Assert.Equal("\"v2\"", state.Entries["file.etag"]);
+      // Each length request's response is closed, so one pooled connection serves every request.
+      Assert.InRange(OpenConnections(), 0, 1);
     }
 
     [Theory]

@@ -71,11 +71,12 @@ namespace Addon.Common {
                     {
                       startBytes = FSharpChoice<long, ChoiceMessage>.NewChoice1Of2(0L);
                     }
-                  // A full GET is issued here only to read ContentLength. Its response is never
-                  // read or closed, and the actual transfer happens in a separate request inside
-                  // the resume step. ContentLength is -1 when the server omits it, which never
+                  // A full GET is issued here only to read ContentLength. Its response is closed
+                  // unread, and the actual transfer happens in a separate request inside the
+                  // resume step. ContentLength is -1 when the server omits it, which never
                   // equals a file length, so the resume step then always runs.
-                  var contentLengthTotal = request.GetResponse().ContentLength;
+                  long contentLengthTotal;
+                  using (var lengthResponse = request.GetResponse()) contentLengthTotal = lengthResponse.ContentLength;
                   if (startBytes.IsChoice1Of2)
                     {
                       // Resume or fetch is decided by byte count alone. For example, 4096 bytes on
@@ -179,7 +180,8 @@ namespace Addon.Common {
                         {
                           startBytes = FSharpChoice<long, ChoiceMessage>.NewChoice1Of2(0L);
                         }
-                      var contentLengthTotal = request.GetResponse().ContentLength;
+                      long contentLengthTotal;
+                      using (var lengthResponse = request.GetResponse()) contentLengthTotal = lengthResponse.ContentLength;
                       if (startBytes.IsChoice1Of2)
                         {
                           var existingBytes = ((FSharpChoice<long, ChoiceMessage>.Choice1Of2)startBytes).Item;
